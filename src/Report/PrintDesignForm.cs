@@ -14,7 +14,7 @@ using EvdeZa.Util;
 using EvdeZa.View;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Rensatia.Infrastructure;
+using Rundong.Infrastructure;
 
 namespace EvdeZa.Report
 {

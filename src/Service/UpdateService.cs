@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Shell;
 using Newtonsoft.Json;
 using EvdeZa.Util;
 using System;
