@@ -63,7 +63,7 @@ namespace EvdeZa.Util
             }
             else
             {
-                Logging.Error(ex);
+                EvdeZa.Logging.Error(ex);
             }
         }
 
@@ -127,7 +127,7 @@ namespace EvdeZa.Util
 
         public static void LogUsefulException(this Exception e)
         {
-            Logging.Error(e);
+            EvdeZa.Logging.Error(e);
         }
 
         [DllImport("user32.dll")]
