@@ -1,0 +1,11 @@
+namespace EvdeZa.Service
+{
+    /// <summary>
+    /// How a print backup PDF is named.
+    /// </summary>
+    public enum ExportFileNameType
+    {
+        ReportStyleName,
+        ReportStyleNameAndTime
+    }
+}
