@@ -44,6 +44,9 @@ namespace EvdeZa.Tests
             Directory.CreateDirectory(DrpDir);
             LaunchRecorder = Path.Combine(repo, "stubs", "LaunchRecorder", "bin", "Debug", "net48", "LaunchRecorder.exe");
             File.Copy(LaunchRecorder, Path.Combine(DrpDir, "hxdrp.exe"));
+            // The image viewer is looked for beside the program, which here is the test host.
+            Directory.CreateDirectory(ViewerDir);
+            File.Copy(LaunchRecorder, Path.Combine(ViewerDir, "Greenshot.exe"), true);
 
             _server = Process.Start(new ProcessStartInfo("dotnet",
                 $"\"{Path.Combine(repo, "stubs", "ErpServer", "bin", "Debug", "net10.0", "ErpServer.dll")}\" --urls {BaseUrl} --DataDir \"{DataDir}\"")
@@ -58,7 +61,7 @@ namespace EvdeZa.Tests
                 HttpPort,
                 Port = HttpPort + 1,
                 DrpAppPath = DrpDir,
-                ImageState = 2,
+                ImageState = 1,
                 EnablePrintBackup = true,
                 PrintBackupPath = BackupDir
             }));
@@ -84,6 +87,8 @@ namespace EvdeZa.Tests
         public string BackupDir { get; }
 
         public string LaunchRecorder { get; }
+
+        public static string ViewerDir => Path.Combine(Application.StartupPath, "Greenshot");
 
         /// <summary>
         /// Runs on the program's UI thread and waits for it.
@@ -130,6 +135,7 @@ namespace EvdeZa.Tests
         public void Dispose()
         {
             _server.Kill();
+            Directory.Delete(ViewerDir, true);
         }
     }
 
