@@ -33,7 +33,9 @@ namespace EvdeZa
             Application.ThreadException += (sender, e) => UtilHelper.HandleException(e.Exception);
 
             var settings = Settings.Load();
-            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo(settings.Culture);
+            // Every thread's, since forms are also created from the WebSocket's threads.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(settings.Culture);
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.DefaultThreadCurrentCulture;
 
             MenuViewController = new MenuViewController();
             UtilHelper.GuiContext = SynchronizationContext.Current;
