@@ -5,7 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
@@ -150,7 +150,18 @@ namespace EvdeZa.Server
         }
         private bool CheckIfPortInUse(int port)
         {
-            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endPoint => endPoint.Port == port);
+            // Mono lists every TCP socket (closed ones in TIME_WAIT too) as a listener, so the port is tried instead.
+            try
+            {
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return false;
+            }
+            catch (SocketException)
+            {
+                return true;
+            }
         }
         private void ClearCert()
         {

@@ -21,7 +21,7 @@ namespace EvdeZa.Service
             var process = DoOpenFile(file);
             if (process != null && !process.HasExited)
             {
-                process.Exited += Process_Exited;
+                process.Exited += (sender, e) => Process_Exited(file);
                 process.EnableRaisingEvents = true;
             }
         }
@@ -105,11 +105,11 @@ namespace EvdeZa.Service
             }
         }
 
-        private void Process_Exited(object sender, EventArgs e)
+        private void Process_Exited(string file)
         {
             try
             {
-                File.SetAttributes(((Process)sender).StartInfo.FileName, FileAttributes.Normal);
+                File.SetAttributes(file, FileAttributes.Normal);
             }
             catch (Exception ex)
             {
