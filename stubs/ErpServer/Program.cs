@@ -13,6 +13,9 @@ using Microsoft.AspNetCore.StaticFiles;
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
+// Uploads of any size, as the site takes them.
+builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = null);
+builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(o => o.MultipartBodyLengthLimit = long.MaxValue);
 var app = builder.Build();
 var cfg = app.Configuration;
 var authKey = cfg["AuthKey"] ?? "page-key";

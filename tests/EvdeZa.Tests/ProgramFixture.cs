@@ -25,6 +25,7 @@ namespace EvdeZa.Tests
         public const string AuthKey = "page-key";
         private readonly Process _server;
         private readonly Thread _ui;
+        private readonly string _serverDll;
 
         public ProgramFixture()
         {
@@ -48,13 +49,8 @@ namespace EvdeZa.Tests
             Directory.CreateDirectory(ViewerDir);
             File.Copy(LaunchRecorder, Path.Combine(ViewerDir, "Greenshot.exe"), true);
 
-            _server = Process.Start(new ProcessStartInfo("dotnet",
-                $"\"{Path.Combine(repo, "stubs", "ErpServer", "bin", "Debug", "net10.0", "ErpServer.dll")}\" --urls {BaseUrl} --DataDir \"{DataDir}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            WaitFor(() => { try { return new WebClient().DownloadString(BaseUrl + "/GeniusUpdater/genius.json"); } catch (WebException) { return null; } });
+            _serverDll = Path.Combine(repo, "stubs", "ErpServer", "bin", "Debug", "net10.0", "ErpServer.dll");
+            _server = StartServer(BaseUrl, $"--DataDir \"{DataDir}\"");
 
             File.WriteAllText("config.json", JsonConvert.SerializeObject(new
             {
@@ -70,7 +66,15 @@ namespace EvdeZa.Tests
             {
                 Program.Start();
                 ready.Set();
-                Application.Run();
+                while (true)
+                {
+                    Application.Run();
+                    // The tray's exit and the update end the program's loop; it starts again for the tests that follow.
+                    typeof(Program).GetProperty(nameof(Program.MenuViewController)).SetValue(null, new EvdeZa.View.MenuViewController());
+                    UtilHelper.GuiContext = SynchronizationContext.Current;
+                    EvdeZa.Server.WebSocketServer.Instance.Start();
+                    Exits++;
+                }
             });
             _ui.SetApartmentState(ApartmentState.STA);
             _ui.IsBackground = true;
@@ -79,6 +83,11 @@ namespace EvdeZa.Tests
         }
 
         public string WorkDir { get; }
+
+        /// <summary>
+        /// How often the program's loop ended (and the program was started again).
+        /// </summary>
+        public int Exits { get; private set; }
 
         public string DataDir { get; }
 
@@ -89,6 +98,20 @@ namespace EvdeZa.Tests
         public string LaunchRecorder { get; }
 
         public static string ViewerDir => Path.Combine(Application.StartupPath, "Greenshot");
+
+        /// <summary>
+        /// Starts the server stand-in at url with its options (e.g. "--DataDir dir --LatestVersion 1.0.0.0") and waits for it.
+        /// </summary>
+        public Process StartServer(string url, string options)
+        {
+            var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{_serverDll}\" --urls {url} {options}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            WaitFor(() => { try { return new WebClient().DownloadString(url + "/GeniusUpdater/genius.json"); } catch (WebException) { return null; } });
+            return server;
+        }
 
         /// <summary>
         /// Runs on the program's UI thread and waits for it.
@@ -135,7 +158,10 @@ namespace EvdeZa.Tests
         public void Dispose()
         {
             _server.Kill();
-            Directory.Delete(ViewerDir, true);
+            if (Directory.Exists(ViewerDir))
+            {
+                Directory.Delete(ViewerDir, true);
+            }
         }
     }
 

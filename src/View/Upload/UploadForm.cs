@@ -133,7 +133,7 @@ namespace EvdeZa.View.Upload
         /// <summary>
         /// 通过正则表达式验证文件后缀名
         /// </summary>
-        protected Regex Regex => _regex ?? (_regex = new Regex("^.+?\\.(" + AllowFileExt + ")"));
+        protected Regex Regex => _regex ?? (_regex = new Regex("^.+?\\.(" + AllowFileExt + ")$", RegexOptions.IgnoreCase));
 
         private void DataGridView1_DragDrop(object sender, DragEventArgs e)
         {
