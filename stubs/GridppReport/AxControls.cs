@@ -6,32 +6,29 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using gregn6Lib;
 
-namespace Axgregn6Lib
+namespace gregn6Lib
 {
-    public class AxGRPrintViewer : UserControl, ISupportInitialize
+    /// <summary>
+    /// What both controls are: the report they show and a read-only text box showing it.
+    /// </summary>
+    public abstract class ReportTextControl : UserControl, ISupportInitialize
     {
         readonly TextBox textBox = new TextBox
         {
             Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill,
         };
 
-        public AxGRPrintViewer()
+        protected ReportTextControl()
         {
             Controls.Add(textBox);
         }
 
         public GridppReport Report { get; set; }
         public AxHost.State OcxState { get; set; }
-        public GRPrintViewMode ViewMode { get; set; }
-        public int ColPages { get; set; } = 1;
-        public int RowPages { get; set; } = 1;
 
-        /// <summary>
-        /// Generates the report and shows it.
-        /// </summary>
-        public void Start()
+        protected void ShowText(string text)
         {
-            textBox.Lines = ((GridppReportClass)Report).Render().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            textBox.Lines = text.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
         }
 
         void ISupportInitialize.BeginInit()
@@ -44,23 +41,28 @@ namespace Axgregn6Lib
     }
 }
 
+namespace Axgregn6Lib
+{
+    public class AxGRPrintViewer : ReportTextControl
+    {
+        public GRPrintViewMode ViewMode { get; set; }
+        public int ColPages { get; set; } = 1;
+        public int RowPages { get; set; } = 1;
+
+        /// <summary>
+        /// Generates the report and shows it.
+        /// </summary>
+        public void Start()
+        {
+            ShowText(((GridppReportClass)Report).Render());
+        }
+    }
+}
+
 namespace Axgrdes6Lib
 {
-    public class AxGRDesigner : UserControl, ISupportInitialize
+    public class AxGRDesigner : ReportTextControl
     {
-        readonly TextBox textBox = new TextBox
-        {
-            Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill,
-        };
-
-        public AxGRDesigner()
-        {
-            Controls.Add(textBox);
-        }
-
-        public GridppReport Report { get; set; }
-        public AxHost.State OcxState { get; set; }
-
         /// <summary>
         /// The newline-separated path of the subreport being designed; empty for the main report.
         /// </summary>
@@ -105,15 +107,7 @@ namespace Axgrdes6Lib
 
         void ShowReport(GridppReportClass report)
         {
-            textBox.Lines = report.Describe().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
-        }
-
-        void ISupportInitialize.BeginInit()
-        {
-        }
-
-        void ISupportInitialize.EndInit()
-        {
+            ShowText(report.Describe());
         }
     }
 }
