@@ -57,14 +57,16 @@ namespace EvdeZa.View
             // The version file is fetched off the UI thread.
             UtilHelper.RunTaskAsync(() => Task.Run(() =>
             {
-                var latest = UpdateService.Instance.GetLatestVersion();
+                // Until a page has logged in there is no BaseUrl: the overall update host is asked instead.
+                var overall = string.IsNullOrEmpty(Settings.Current.BaseUrl);
+                var latest = overall ? UpdateService.Instance.GetLatestOverallVersion() : UpdateService.Instance.GetLatestVersion();
                 if (string.IsNullOrEmpty(latest))
                 {
                     ShowBalloonTip("检查更新失败", ToolTipIcon.Warning);
                 }
                 else if (UpdateService.Instance.IsNewVersion(latest, CurrentVersion))
                 {
-                    UpdateService.Instance.UpdateGenius(latest);
+                    UpdateService.Instance.UpdateGenius(latest, overall ? UpdateService.Instance.GetOverallUpdateGeniusDownLoadUrl(latest) : null);
                 }
                 else
                 {
