@@ -76,7 +76,7 @@ namespace EvdeZa.Server
                     notify.Show();
                     return;
                 }
-                _httpsServer = new HttpServer(httpsPort, true);
+                _httpsServer = new HttpServer(IPAddress.Loopback, httpsPort, true);
                 var password = new SecureString();
                 var an = JsonConvert.DeserializeObject<CertConfig>(File.ReadAllText(CertFileCfgPath)).PassWord;
                 for (var i = 0; i < an.Length; i++)

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Sockets;
 using Xunit;
 
 namespace EvdeZa.Tests
@@ -21,6 +22,8 @@ namespace EvdeZa.Tests
             {
                 Assert.Equal("true", page.Send("NeedUpdate", new { ToVersion = "99.0" }));
             }
+            // Like the plain one, the secure service listens on loopback only.
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.2", ProgramFixture.HttpPort + 1));
             using (var page = _fixture.OpenPage())
             {
                 Assert.Equal("false", page.Send("NeedUpdate", new { ToVersion = "0.9" }));
