@@ -24,6 +24,11 @@ namespace EvdeZa.Service
                 process.Exited += (sender, e) => Process_Exited(file);
                 process.EnableRaisingEvents = true;
             }
+            else
+            {
+                // Nothing was started that could be watched (the open failed or an open viewer took the file).
+                Process_Exited(file);
+            }
         }
 
         public void OpenAndEditFile(string file)

@@ -49,6 +49,12 @@ namespace EvdeZa.Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(_fixture.DataDir, "files", "sample.png")), File.ReadAllBytes(file));
                 Assert.NotNull(ProgramFixture.WaitFor(() => Read(Path.Combine(ProgramFixture.ViewerDir, "launches.log"))?.Contains($"\"{file}\"") == true ? file : null));
                 Assert.True(SpinWait.SpinUntil(() => !File.GetAttributes(file).HasFlag(FileAttributes.ReadOnly), 20000));
+
+                // A file that no program could open (a document, under Mono) is left writable.
+                name = Guid.NewGuid() + ".txt";
+                page.SendOnly("OpenFile", new { DownloadUrl = "/Files/sample.txt", FileName = name });
+                Answer(Shown("Access denied"), DialogResult.OK);
+                Assert.True(SpinWait.SpinUntil(() => !File.GetAttributes(WorkFile(name)).HasFlag(FileAttributes.ReadOnly), 5000));
             }
         }
 
