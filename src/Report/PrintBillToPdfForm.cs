@@ -67,8 +67,17 @@ namespace EvdeZa.Report
                 });
                 using (var responseMessage = await client.PostAsync("/Sys/ReportStyle/LoadReportSourceMany", content))
                 {
-                    var result = JsonConvert.DeserializeObject(await responseMessage.Content.ReadAsStringAsync());
-                    var resultStr = JsonConvert.SerializeObject(((Newtonsoft.Json.Linq.JToken)result)["result"]["reportSource"]);
+                    var result = responseMessage.IsSuccessStatusCode ? JsonConvert.DeserializeObject(await responseMessage.Content.ReadAsStringAsync()) : null;
+                    var reportSource = ((Newtonsoft.Json.Linq.JToken)result)?.SelectToken("result.reportSource");
+                    if (reportSource == null)
+                    {
+                        // An error status or an answer without the bill's data ends the job with the server's message.
+                        Directory.Delete(tempPath);
+                        UploadCompleted?.Invoke(this, new ApiResult { Success = false, ErrorMessage = (string)((Newtonsoft.Json.Linq.JToken)result)?["errorMessage"] ?? responseMessage.ReasonPhrase });
+                        UtilHelper.InvokeIfRequired(this, Close);
+                        return;
+                    }
+                    var resultStr = JsonConvert.SerializeObject(reportSource);
                     var resultStr1 = reg.Replace(resultStr, _hostName + "${ll}");
                     resultStr1 = reg2.Replace(resultStr1, _hostName + "${ll}");
                     var reportStyleUrl = "/Sys/ReportStyle/Load?reportId=" + param.ReportStyleId.ToString();
@@ -97,7 +106,7 @@ namespace EvdeZa.Report
                         UploadCompleted?.Invoke(this, new ApiResult()
                         {
                             Success = flag,
-                            ErrorMessage = json.TryGetValue("errorMessage", out object err) ? err.ToString() : "",
+                            ErrorMessage = json.TryGetValue("errorMessage", out object err) ? err?.ToString() : "",
                         });
                     }
                     catch (Exception ex)

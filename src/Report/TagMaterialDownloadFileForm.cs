@@ -18,7 +18,7 @@ namespace EvdeZa.Report
 {
     public class TagMaterialDownloadFileForm : Form
     {
-        public event EventHandler UploadCompleted;
+        public event EventHandler<ApiResult> UploadCompleted;
 
         private readonly string _sessionId;
         private readonly string _hostName;
@@ -66,8 +66,17 @@ namespace EvdeZa.Report
                 });
                     using (var responseMessage = await client.PostAsync("/Sys/ReportStyle/LoadReportSourceMany", content))
                     {
-                        var result = JsonConvert.DeserializeObject(await responseMessage.Content.ReadAsStringAsync());
-                        var resultStr = JsonConvert.SerializeObject(((Newtonsoft.Json.Linq.JToken)result)["result"]["reportSource"]);
+                        var result = responseMessage.IsSuccessStatusCode ? JsonConvert.DeserializeObject(await responseMessage.Content.ReadAsStringAsync()) : null;
+                        var reportSource = ((Newtonsoft.Json.Linq.JToken)result)?.SelectToken("result.reportSource");
+                        if (reportSource == null)
+                        {
+                            // An error status or an answer without the bill's data ends the job with the server's message.
+                            Directory.Delete(tempPath);
+                            UploadCompleted?.Invoke(this, new ApiResult { Success = false, ErrorMessage = (string)((Newtonsoft.Json.Linq.JToken)result)?["errorMessage"] ?? responseMessage.ReasonPhrase });
+                            UtilHelper.InvokeIfRequired(this, Close);
+                            return;
+                        }
+                        var resultStr = JsonConvert.SerializeObject(reportSource);
                         var resultStr1 = reg.Replace(resultStr, _hostName + "${ll}");
                         resultStr1 = reg2.Replace(resultStr1, _hostName + "${ll}");
 
@@ -87,7 +96,7 @@ namespace EvdeZa.Report
                     }
                 }
                 Program.MenuViewController.ShowBalloonTip("PDF文件全部生成成功！", ToolTipIcon.Info);
-                UploadCompleted?.Invoke(this, EventArgs.Empty);
+                UploadCompleted?.Invoke(this, new ApiResult { Success = true });
                 UtilHelper.InvokeIfRequired(this, Close);
             });
         }

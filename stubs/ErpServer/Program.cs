@@ -76,7 +76,7 @@ const string SessionCookie = "ErpSession";
 var sessions = new ConcurrentDictionary<string, DateTime>();
 var tokens = new ConcurrentDictionary<string, DateTime>();
 bool LoggedIn(HttpContext c) => c.Request.Cookies.TryGetValue(SessionCookie, out var s) && sessions.ContainsKey(s);
-IResult Ok(object result) => Results.Json(new { success = true, result });
+IResult Ok(object result) => Results.Json(new { success = true, errorMessage = (string)null, result });
 IResult Fail(string message, int status = 200) => Results.Json(new { success = false, errorMessage = message }, statusCode: status);
 async Task<IFormCollection> ReadForm(HttpContext c) => c.Request.HasFormContentType ? await c.Request.ReadFormAsync() : FormCollection.Empty;
 Guid? ToGuid(string s) => Guid.TryParse(s, out var g) ? g : null;

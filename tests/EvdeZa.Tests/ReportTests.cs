@@ -143,6 +143,10 @@ namespace EvdeZa.Tests
                 reply = JObject.Parse(page.Send("PrintBillToPdf", new { Param = new { ReportStyleId = Order, BillId = OrderBill, UpLoadUrl = "/Sys/ReportStyle/Upload", Title = "x", UpLoadParams = new { reportId = Guid.Empty } } }));
                 Assert.False((bool)reply["Success"]);
                 Assert.StartsWith("报表样式不存在", (string)reply["ErrorMessage"]);
+
+                // A bill whose data the server doesn't give ends with its message.
+                reply = JObject.Parse(page.Send("PrintBillToPdf", new { Param = new { ReportStyleId = Guid.Empty, BillId = OrderBill, UpLoadUrl = "/Files/Upload", Title = "y" } }));
+                Assert.Equal("参数不正确:reportId或ids", (string)reply["ErrorMessage"]);
             }
         }
 
@@ -161,6 +165,8 @@ namespace EvdeZa.Tests
                 }
                 Assert.Matches("^标签物料效果确认单\r?\n.*\r?\nTAG-01\t织唛\t黑\t500\r?\nTAG-02\t吊牌\t白\t500\r?\n$", Pdf(TagBill1));
                 Assert.Contains("TAG-03\t洗水唛", Pdf(TagBill2));
+                Assert.Equal("{\"Success\":false,\"ErrorMessage\":\"参数不正确:reportId或ids\"}",
+                    page.Send("TagMaterialDownloadFile", new { Params = new[] { new { ReportStyleId = Guid.Empty, ReportStyleName = "x", BillId = TagBill1 } } }));
             }
         }
 

@@ -30,9 +30,9 @@ namespace EvdeZa.Service.Command.Report
             });
         }
 
-        void Form_UploadCompleted(object sender, System.EventArgs e)
+        void Form_UploadCompleted(object sender, ApiResult apiResult)
         {
-            SendResult(new ApiResult { Success = true });
+            SendResult(apiResult);
         }
     }
 }
