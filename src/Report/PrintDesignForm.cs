@@ -246,12 +246,16 @@ namespace EvdeZa.Report
 				using (var respose = await httpClient)
 				{
 					string content = await respose.Content.ReadAsStringAsync();
-					// The designer reloads from the server only on success. On failure nothing is
-					// shown.
+					// The designer reloads from the server only on success. On failure the server's
+					// message is shown.
 					if ((bool) ((JToken)JsonConvert.DeserializeObject(content))["success"])
 					{
 						UtilHelper.RunOnGui(() => new Notification("报表:" + _designModel.ReportStyleName + "保存成功！."));
 						await LoadReportStyle();
+					}
+					else
+					{
+						UtilHelper.RunOnGui(() => new Notification("报表:" + _designModel.ReportStyleName + "保存失败！" + JToken.Parse(content)["errorMessage"]));
 					}
 				}
 			});

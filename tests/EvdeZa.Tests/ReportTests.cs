@@ -78,7 +78,7 @@ namespace EvdeZa.Tests
         public void PrintDesign_AddsParamsOnceAndNonIdFields_AndSavesTheTemplate()
         {
             var stored = Path.Combine(_fixture.DataDir, "reportstyles", Order + ".json");
-            PrintDesignForm form = null;
+            PrintDesignForm form = null, unknown = null;
             try
             {
                 using (var page = _fixture.OpenPage().Login())
@@ -112,13 +112,20 @@ namespace EvdeZa.Tests
                     Assert.Equal("BillNo,Printer,CustomerName", string.Join(",", template["Parameters"].Select(p => p["Name"])));
                     Assert.Equal("Code,Name,Qty,Price,Amount,BillNo,CustomerName,OrderDate", string.Join(",", template["DetailGrid"]["Fields"].Select(f => f["DBFieldName"])));
                     Assert.NotNull(ProgramFixture.WaitFor(() => Find<Form>(f => f.Controls.OfType<Label>().Any(l => l.Text.Contains("保存成功")))));
+
+                    // A save that the server refuses is told, with its message.
+                    page.SendOnly("PrintDesign", new { ReportStyleUrl = OrderUrl, ReportStyleId = Guid.Empty, ReportStyleName = "未知" });
+                    unknown = ProgramFixture.WaitFor(() => Find<PrintDesignForm>(f => f != form));
+                    WaitText(unknown, "axGRDesigner1", "编码 (grftString) Code");
+                    Click(unknown, "buttonSave");
+                    Assert.NotNull(ProgramFixture.WaitFor(() => Find<Form>(f => f.Controls.OfType<Label>().Any(l => l.Text.Contains("报表:未知保存失败！报表样式不存在")))));
                 }
             }
             finally
             {
-                if (form != null)
+                foreach (var opened in new[] { form, unknown }.Where(f => f != null))
                 {
-                    _fixture.OnGui(form.Close);
+                    _fixture.OnGui(opened.Close);
                 }
                 File.Delete(stored);
             }
