@@ -125,6 +125,7 @@ namespace EvdeZa.Report
 		private async void buttonGenField_Click(object sender, EventArgs e)
 		{
 			object reportSourceId = comboBoxReportSource.SelectedValue;
+			var reportSource = (ReportSourceModel) comboBoxReportSource.SelectedItem;
 			// With an empty list or no selection, the click does nothing.
 			if (reportSourceId != null)
 			{
@@ -139,7 +140,7 @@ namespace EvdeZa.Report
 					string content = await respose.Content.ReadAsStringAsync();
 					JObject jsonObj = (JObject)JsonConvert.DeserializeObject(content);
 					List<ReportParamModel> list = jsonObj["result"].ToObject<List<ReportParamModel>>();
-					string xmlTableName = ((ReportSourceModel) comboBoxReportSource.SelectedItem).XMLTableName;
+					string xmlTableName = reportSource.XMLTableName;
 					SetReportFields(list, xmlTableName);
 				}
 			}
@@ -307,7 +308,7 @@ namespace EvdeZa.Report
 		private void PrintDesignForm_Shown(object sender, EventArgs e)
 		{
 			TopMost = true;
-			UtilHelper.SetWindowPos(this.Handle, -1, 0, 0, 0, 0, 1 | 4);
+			UtilHelper.SetWindowPos(this.Handle, -1, 0, 0, 0, 0, 1 | 2);
 		}
 		private void InitializeComponent()
 		{
