@@ -56,6 +56,7 @@ namespace EvdeZa.Report
                     DefineDetailGrid(model.ReportInfo);
                     _report.LoadDataFromXML(resultStr);
                     _report.ExportDirect(GRExportType.gretXLS, model.Title + ".xls", true, true);
+                    Close();
                 });
             });
         }

@@ -69,8 +69,6 @@ namespace EvdeZa.Tests
                     PrintData = "[{\"Code\":\"T-1\",\"StyleNo\":\"ST-88\",\"Memo\":\"加厚款\"},{\"Code\":\"T-2\",\"StyleNo\":\"ST-99\",\"Memo\":\"薄款\"}]",
                 });
                 Assert.Matches("\nT-1 ST-88 加厚款\t.*\r?\nT-2 ST-99 薄款\t", ReadWritten("图库.xls", "T-2"));
-                // The form stays open after the export (first-commit behaviour).
-                _fixture.OnGui(_fixture.FindForm<ExportThumbForm>().Close);
             }
         }
 
