@@ -31,17 +31,18 @@ namespace EvdeZa.Service.Command
                 var uploadFile = string.Empty;
                 var thumbPath = string.Empty;
 
+                using (var owner = new Form()
+                {
+                    TopMost = true,
+                    WindowState = FormWindowState.Minimized,
+                })
                 using (var openFileDialog = new System.Windows.Forms.OpenFileDialog()
                 {
                     Filter = cmdArgs.Filter,
                     Title = cmdArgs.Title
                 })
                 {
-                    if (openFileDialog.ShowDialog(new Form()
-                    {
-                        TopMost = true,
-                        WindowState = FormWindowState.Minimized,
-                    })
+                    if (openFileDialog.ShowDialog(owner)
                         != DialogResult.OK)
                     {
                         return null;

@@ -153,9 +153,12 @@ namespace EvdeZa.View.Upload
         private void btnBrow_Click(object sender, EventArgs e)
         {
             // Owning the dialog with a topmost form is meant to keep it in front of other windows.
-            if (openFileDialog1.ShowDialog(new Form { TopMost = true, WindowState = FormWindowState.Minimized }) == DialogResult.OK)
+            using (var owner = new Form { TopMost = true, WindowState = FormWindowState.Minimized })
             {
-                AddFiles(openFileDialog1.FileNames);
+                if (openFileDialog1.ShowDialog(owner) == DialogResult.OK)
+                {
+                    AddFiles(openFileDialog1.FileNames);
+                }
             }
         }
 
