@@ -36,8 +36,12 @@ namespace EvdeZa.Service
                 {
                     lock (_obj)
                     {
-                        clientConfig = new ClientConfig(baseUrl);
-                        _cookieContainers.Add(sessionId, clientConfig);
+                        // Another call for the same session may have added it since the check above.
+                        if (!_cookieContainers.TryGetValue(sessionId, out clientConfig))
+                        {
+                            clientConfig = new ClientConfig(baseUrl);
+                            _cookieContainers.Add(sessionId, clientConfig);
+                        }
                     }
                 }
             }
@@ -117,7 +121,7 @@ namespace EvdeZa.Service
 
         public void ReleaseHttpClient(IWebSocketSession session)
         {
-            if (_cookieContainers.TryGetValue(session.ID, out var value))
+            if (TryGetConfig(session.ID, out var value))
             {
                 lock (_obj)
                 {
