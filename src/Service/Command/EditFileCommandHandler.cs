@@ -30,6 +30,7 @@ namespace EvdeZa.Service.Command
                     }
                     catch (Exception ex)
                     {
+                        System.Windows.Forms.MessageBox.Show(ex.Message, "错误：", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                         this.Logger.Error(ex);
                     }
                     finally
