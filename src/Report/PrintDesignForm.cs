@@ -308,7 +308,7 @@ namespace EvdeZa.Report
 		private void PrintDesignForm_Shown(object sender, EventArgs e)
 		{
 			TopMost = true;
-			UtilHelper.SetWindowPos(this.Handle, -1, 0, 0, 0, 0, 1 | 2);
+			UtilHelper.SetWindowPos(this.Handle, -1, 0, 0, 0, 0, SetWindowPosFlags.IgnoreResize | SetWindowPosFlags.IgnoreMove);
 		}
 		private void InitializeComponent()
 		{

@@ -26,7 +26,7 @@ namespace EvdeZa.Server
                 }
                 catch (Exception ex)
                 {
-                    if ((int)ex.GetErrorLevelType() <= 2)
+                    if (ex.GetErrorLevelType() <= ErrorLevelType.Warning)
                     {
                         Program.MenuViewController.ShowBalloonTip(ex.Message, ToolTipIcon.Info);
                     }

@@ -57,7 +57,7 @@ namespace EvdeZa.Util
         /// </summary>
         public static void HandleException(Exception ex)
         {
-            if ((int)ex.GetErrorLevelType() <= 2)
+            if (ex.GetErrorLevelType() <= ErrorLevelType.Warning)
             {
                 Program.MenuViewController.ShowBalloonTip(ex.Message, ToolTipIcon.Info);
             }
