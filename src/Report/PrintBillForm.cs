@@ -100,9 +100,9 @@ namespace EvdeZa.Report
                     new KeyValuePair<string, string>("ReportStyleName", model.ReportStyleName),
                     new KeyValuePair<string, string>("FuncCode", model.FuncCode),
                 });
-                using (var respose = await HttpClientFactory.Instance.GetHttpClient(_sessionId).PostAsync(model.PrintLogUrl, param))
+                using (var response = await HttpClientFactory.Instance.GetHttpClient(_sessionId).PostAsync(model.PrintLogUrl, param))
                 {
-                    respose.EnsureSuccessStatusCode();
+                    response.EnsureSuccessStatusCode();
                 }
             });
         }

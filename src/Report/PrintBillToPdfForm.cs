@@ -95,17 +95,17 @@ namespace EvdeZa.Report
                     uploadUrl = uploadUrl + "?" + string.Join("&", param.UpLoadParams.Select(a => string.Format("{0}={1}", Uri.EscapeDataString(a.Key), Uri.EscapeDataString(Convert.ToString(a.Value)))));
                     try
                     {
-                        var rp = await client.Upload(uploadUrl, tempFilePath);
+                        var responseText = await client.Upload(uploadUrl, tempFilePath);
                         File.Delete(tempFilePath);
                         Directory.Delete(tempPath);
 
-                        var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(rp);
-                        var flag = true;
+                        var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseText);
+                        var success = true;
                         if (json.TryGetValue("success", out object s))
-                            flag = (bool)s;
+                            success = (bool)s;
                         UploadCompleted?.Invoke(this, new ApiResult()
                         {
-                            Success = flag,
+                            Success = success,
                             ErrorMessage = json.TryGetValue("errorMessage", out object err) ? err?.ToString() : "",
                         });
                     }

@@ -78,9 +78,9 @@ namespace EvdeZa.Report
 				{
 					new KeyValuePair<string, string>("reportId", model.ReportStyleId.ToString()),
 				});
-				using (var respose = await httpClient.PostAsync("/Sys/ReportStyle/GetReportSourceList", param))
+				using (var response = await httpClient.PostAsync("/Sys/ReportStyle/GetReportSourceList", param))
 				{
-					string content = await respose.Content.ReadAsStringAsync();
+					string content = await response.Content.ReadAsStringAsync();
 					JObject jsonObj = (JObject)JsonConvert.DeserializeObject(content);
 					List<ReportSourceModel> sourceList = jsonObj["result"].ToObject<List<ReportSourceModel>>();
 					this.InvokeIfRequired(() =>
@@ -106,9 +106,9 @@ namespace EvdeZa.Report
 			{
 				new KeyValuePair<string, string>("reportId", _designModel.ReportStyleId.ToString()),
 			});
-			using (var respose = await httpClient.PostAsync("/Sys/ReportStyle/GetParamFields", param))
+			using (var response = await httpClient.PostAsync("/Sys/ReportStyle/GetParamFields", param))
 			{
-				string content = await respose.Content.ReadAsStringAsync();
+				string content = await response.Content.ReadAsStringAsync();
 				JObject jsonObj = (JObject)JsonConvert.DeserializeObject(content);
 				List<ReportParamModel> list = jsonObj["result"].ToObject<List<ReportParamModel>>();
 				// Only parameters whose name the report lacks are added, so repeated clicks add no
@@ -135,9 +135,9 @@ namespace EvdeZa.Report
 					new KeyValuePair<string, string>("reportId", _designModel.ReportStyleId.ToString()),
 					new KeyValuePair<string, string>("reportSourceId", reportSourceId.ToString()),
 				});
-				using (var respose = await httpClient.PostAsync("/Sys/ReportStyle/GetSourceFields", param))
+				using (var response = await httpClient.PostAsync("/Sys/ReportStyle/GetSourceFields", param))
 				{
-					string content = await respose.Content.ReadAsStringAsync();
+					string content = await response.Content.ReadAsStringAsync();
 					JObject jsonObj = (JObject)JsonConvert.DeserializeObject(content);
 					List<ReportParamModel> list = jsonObj["result"].ToObject<List<ReportParamModel>>();
 					string xmlTableName = reportSource.XMLTableName;
@@ -244,9 +244,9 @@ namespace EvdeZa.Report
 			UtilHelper.RunTaskAsync(async () =>
 			{
 				var httpClient = HttpClientFactory.Instance.GetHttpClient(_sessionId).PostAsync($"/Sys/ReportStyle/Save?reportId={_designModel.ReportStyleId}", new StringContent(reportData, Encoding.UTF8));
-				using (var respose = await httpClient)
+				using (var response = await httpClient)
 				{
-					string content = await respose.Content.ReadAsStringAsync();
+					string content = await response.Content.ReadAsStringAsync();
 					// The designer reloads from the server only on success. On failure the server's
 					// message is shown.
 					if ((bool) ((JToken)JsonConvert.DeserializeObject(content))["success"])
@@ -269,8 +269,8 @@ namespace EvdeZa.Report
 			if (saveFileDialog1.ShowDialog() == DialogResult.OK)
 			{
 				var saveName = System.IO.Path.GetFileName(saveFileDialog1.FileName);
-				var processProxy = new ProgressHttpClient(_sessionId, false);
-				await processProxy.HttpClient.Download(UtilHelper.AppendTimestamp(_designModel.ReportStyleUrl), saveFileDialog1.FileName);
+				var client = new ProgressHttpClient(_sessionId, false);
+				await client.HttpClient.Download(UtilHelper.AppendTimestamp(_designModel.ReportStyleUrl), saveFileDialog1.FileName);
 				UtilHelper.RunOnGui(() => new Notification("报表:" + saveName + "下载成功！."));
 			}
 		}

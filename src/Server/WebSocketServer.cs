@@ -103,7 +103,7 @@ namespace EvdeZa.Server
             Timer = new Timer { Interval = 1000 * 60 * 60 * 1 + 1000 * 60 * 30 };
             Timer.Tick += Timer_Tick;
             Timer.Start();
-            RasiseEvent();
+            RaiseEvent();
         }
 
         private void Timer_Tick(object sender, EventArgs e)
@@ -141,10 +141,10 @@ namespace EvdeZa.Server
             _httpServer?.Stop();
             Timer?.Stop();
             Timer?.Dispose();
-            RasiseEvent();
+            RaiseEvent();
         }
 
-        private void RasiseEvent()
+        private void RaiseEvent()
         {
             StateChange?.Invoke(this, EventArgs.Empty);
         }

@@ -11,14 +11,14 @@ namespace EvdeZa.Service
 {
     public class HttpClientFactory
     {
-        private readonly Dictionary<string, ClientConfig> _cookieContainers;
-        private readonly object _obj = new object();
+        private readonly Dictionary<string, ClientConfig> _clientConfigs;
+        private readonly object _lock = new object();
 
         public static readonly HttpClientFactory Instance = new HttpClientFactory();
 
         private HttpClientFactory()
         {
-            _cookieContainers = new Dictionary<string, ClientConfig>();
+            _clientConfigs = new Dictionary<string, ClientConfig>();
         }
 
         public HttpClient GetHttpClient(string sessionId, ProgressMessageHandler progressMessageHandler = null, string baseUrl = null)
@@ -34,13 +34,13 @@ namespace EvdeZa.Service
                 }
                 else
                 {
-                    lock (_obj)
+                    lock (_lock)
                     {
                         // Another call for the same session may have added it since the check above.
-                        if (!_cookieContainers.TryGetValue(sessionId, out clientConfig))
+                        if (!_clientConfigs.TryGetValue(sessionId, out clientConfig))
                         {
                             clientConfig = new ClientConfig(baseUrl);
-                            _cookieContainers.Add(sessionId, clientConfig);
+                            _clientConfigs.Add(sessionId, clientConfig);
                         }
                     }
                 }
@@ -71,14 +71,14 @@ namespace EvdeZa.Service
 
         public async Task<string> GetTokenAsync(string sessionId)
         {
-            using (var respose = await GetHttpClient(sessionId).PostAsync("/Sys/Default/GetAuthKey", null))
+            using (var response = await GetHttpClient(sessionId).PostAsync("/Sys/Default/GetAuthKey", null))
             {
-                respose.EnsureSuccessStatusCode();
-                if(respose.StatusCode == HttpStatusCode.Found)
+                response.EnsureSuccessStatusCode();
+                if(response.StatusCode == HttpStatusCode.Found)
                 {
                     throw new AppInfoException("网页端已退出登录，请重新登录！");
                 }
-                var content = await respose.Content.ReadAsStringAsync();
+                var content = await response.Content.ReadAsStringAsync();
                 return JToken.Parse(content)["result"].ToString();
             }
         }
@@ -105,17 +105,17 @@ namespace EvdeZa.Service
 
         internal bool TryGetConfig(string sessionId, out ClientConfig clientConfig)
         {
-            lock (_obj)
+            lock (_lock)
             {
-                return _cookieContainers.TryGetValue(sessionId, out clientConfig);
+                return _clientConfigs.TryGetValue(sessionId, out clientConfig);
             }
         }
 
         internal void AddConfig(string sessionId, ClientConfig clientConfig)
         {
-            lock (_obj)
+            lock (_lock)
             {
-                _cookieContainers[sessionId] = clientConfig;
+                _clientConfigs[sessionId] = clientConfig;
             }
         }
 
@@ -123,9 +123,9 @@ namespace EvdeZa.Service
         {
             if (TryGetConfig(session.ID, out var value))
             {
-                lock (_obj)
+                lock (_lock)
                 {
-                    _cookieContainers.Remove(session.ID);
+                    _clientConfigs.Remove(session.ID);
                 }
             }
         }

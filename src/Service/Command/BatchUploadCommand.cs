@@ -14,11 +14,11 @@ namespace EvdeZa.Service.Command
 
     public class BatchUploadCommandHandler : BaseCommandHandler, ICommandHandler<BatchUploadCommand>
     {
-        private static readonly object _obj = new object();
+        private static readonly object _lock = new object();
 
         public void ExecuteCommand(BatchUploadCommand cmdArgs)
         {
-            lock (_obj)
+            lock (_lock)
             {
                 if (UploadForm.FormShowed)
                 {

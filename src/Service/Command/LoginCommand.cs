@@ -28,14 +28,14 @@ namespace EvdeZa.Service.Command
                     bool firstLogin = !HttpClientFactory.Instance.HasLogin(Session.ID);
                     Logger.DebugFormat(
                         $"Session Id:{Session.ID},First Login:{firstLogin}...");
-                    using (var respose = await httpClient.PostAsync("/Sys/Default/LoginByToken", null))
+                    using (var response = await httpClient.PostAsync("/Sys/Default/LoginByToken", null))
                     {
-                        respose.EnsureSuccessStatusCode();
-                        if (respose.StatusCode == HttpStatusCode.Found)
+                        response.EnsureSuccessStatusCode();
+                        if (response.StatusCode == HttpStatusCode.Found)
                         {
                             throw new Rundong.Infrastructure.AppInfoException("登陆失败，可能Web版已退出系统！");
                         }
-                        var responseResult = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiResult>(await respose.Content.ReadAsStringAsync());
+                        var responseResult = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiResult>(await response.Content.ReadAsStringAsync());
                         if (!responseResult.Success)
                         {
                             throw new Rundong.Infrastructure.AppInfoException(responseResult.ErrorMessage);
