@@ -52,9 +52,8 @@ namespace EvdeZa.Report
             var notify = new Notification("正在导出", null, 2, AnimationMethod.Slide, AnimationDirection.Up);
 
             _report.Clear();
-            var printData = model.PrintData;
 
-            string resultStr = ListReportBuilder.PrefixImageLinks(printData, _hostName);
+            string resultStr = ListReportBuilder.PrefixImageLinks(model.PrintData, _hostName);
             // 导出 Excel
             UtilHelper.RunTaskAsync(async () =>
             {

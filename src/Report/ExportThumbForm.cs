@@ -31,11 +31,10 @@ namespace EvdeZa.Report
         {
             var model = _model;
             _report.Clear();
-            string printData = model.PrintData;
             // Inserts the server address before GetRawImage paths that follow :" directly, then
             // before Thumb paths. A value already prefixed is not matched again.
             Regex reg = new Regex(@"(?<=.+?:"")(?<ll>)(?=/.+?GetRawImage.+?"")");
-            var resultStr = reg.Replace(printData, _hostName + "${ll}");
+            var resultStr = reg.Replace(model.PrintData, _hostName + "${ll}");
             Regex reg2 = new Regex(@"(?<=.+?:"")(?<ll>)(?=/.+?Thumb.+?"")");
             resultStr = reg2.Replace(resultStr, _hostName + "${ll}");
             // 导出 Excel
@@ -126,9 +125,8 @@ namespace EvdeZa.Report
             // Uses the column at index 1 of the loaded template.
             var column = _report.DetailGrid.Columns.ItemAt(1);
             var contentCell = column.ContentCell;
-            for (var i = 0; i < displayFields.Length; i++)
+            foreach (var displayField in displayFields)
             {
-                ThumbDisplayField displayField = displayFields[i];
                 recordSet.AddField(displayField.DataIndex, GRFieldType.grftString);
                 IGRMemoBox memoBox = contentCell.Controls.Add(GRControlType.grctMemoBox).AsMemoBox;
                 memoBox.WordWrap = true;

@@ -113,8 +113,7 @@ namespace EvdeZa.Report
 				List<ReportParamModel> list = jsonObj["result"].ToObject<List<ReportParamModel>>();
 				// Only parameters whose name the report lacks are added, so repeated clicks add no
 				// duplicates.
-				var list1 = list.Where(t => _report.ParameterByName(t.Value) == null);
-				foreach (var model in list1)
+				foreach (var model in list.Where(t => _report.ParameterByName(t.Value) == null))
 				{
 					_report.AddParameter(model.Value, model.GRFieldType);
 				}
@@ -140,8 +139,7 @@ namespace EvdeZa.Report
 					string content = await response.Content.ReadAsStringAsync();
 					JObject jsonObj = (JObject)JsonConvert.DeserializeObject(content);
 					List<ReportParamModel> list = jsonObj["result"].ToObject<List<ReportParamModel>>();
-					string xmlTableName = reportSource.XMLTableName;
-					SetReportFields(list, xmlTableName);
+					SetReportFields(list, reportSource.XMLTableName);
 				}
 			}
 		}
@@ -243,8 +241,7 @@ namespace EvdeZa.Report
 			string reportData = _report.SaveToStr();
 			UtilHelper.RunTaskAsync(async () =>
 			{
-				var httpClient = HttpClientFactory.Instance.GetHttpClient(_sessionId).PostAsync($"/Sys/ReportStyle/Save?reportId={_designModel.ReportStyleId}", new StringContent(reportData, Encoding.UTF8));
-				using (var response = await httpClient)
+				using (var response = await HttpClientFactory.Instance.GetHttpClient(_sessionId).PostAsync($"/Sys/ReportStyle/Save?reportId={_designModel.ReportStyleId}", new StringContent(reportData, Encoding.UTF8)))
 				{
 					string content = await response.Content.ReadAsStringAsync();
 					// The designer reloads from the server only on success. On failure the server's

@@ -78,11 +78,9 @@ namespace EvdeZa.Server
                 }
                 _httpsServer = new HttpServer(IPAddress.Loopback, httpsPort, true);
                 var password = new SecureString();
-                var an = JsonConvert.DeserializeObject<CertConfig>(File.ReadAllText(CertFileCfgPath)).PassWord;
-                for (var i = 0; i < an.Length; i++)
+                foreach (var c in JsonConvert.DeserializeObject<CertConfig>(File.ReadAllText(CertFileCfgPath)).PassWord)
                 {
-                    var ac = an[i];
-                    password.AppendChar(ac);
+                    password.AppendChar(c);
                 }
                 password.MakeReadOnly();
                 _httpsServer.SslConfiguration.ServerCertificate = new X509Certificate2(CertFilePfxPath, password);

@@ -33,7 +33,7 @@ namespace EvdeZa.Service
 
         public void OpenAndEditFile(string file)
         {
-            var process = DoOpenFile(file);
+            DoOpenFile(file);
         }
 
         private Process DoOpenFile(string file)

@@ -99,16 +99,12 @@ namespace EvdeZa.Service
                         File.Copy(file, Path.Combine(Application.StartupPath, "EvdeZaUpdater.exe"), true);
                     }
 
-                    var workingDirectory = Application.StartupPath;
-                    Process p = new Process();
-                    ProcessStartInfo pStartInfo = new ProcessStartInfo("EvdeZaUpdater.exe")
+                    Process.Start(new ProcessStartInfo("EvdeZaUpdater.exe")
                     {
-                        WorkingDirectory = workingDirectory,
+                        WorkingDirectory = Application.StartupPath,
                         CreateNoWindow = true,
                         Arguments = "\"" + latestVersion.Replace("\"", string.Empty) + "\""
-                    };
-                    p.StartInfo = pStartInfo;
-                    p.Start();
+                    });
                     Application.Exit();
                 }
                 catch (Exception ex)

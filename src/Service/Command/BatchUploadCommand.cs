@@ -36,11 +36,10 @@ namespace EvdeZa.Service.Command
             }
             UtilHelper.RunOnGui(() =>
              {
-                 var result = new UploadForm(Session.ID, SessionKey, cmdArgs.UploadUrl)
+                 return new UploadForm(Session.ID, SessionKey, cmdArgs.UploadUrl)
                  {
                      AllowFileExt = cmdArgs.AllowFileExt
                  };
-                 return result;
              });
         }
     }

@@ -64,7 +64,7 @@ namespace EvdeZa.Service.Command
             UtilHelper.RunOnGui(() =>
             {
                 var client = new ProgressHttpClient(Session.ID, true);
-                var saveAs = Path.Combine(UtilHelper.GetWorkTempPath(), "uploading"); ;
+                var saveAs = Path.Combine(UtilHelper.GetWorkTempPath(), "uploading");
                 Directory.CreateDirectory(saveAs);
                 saveAs = Path.Combine(saveAs, fileInfo.Name);
                 fileInfo.CopyTo(saveAs, true);
