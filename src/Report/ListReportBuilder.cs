@@ -56,7 +56,7 @@ namespace EvdeZa.Report
         {
             // 创建报表头
             IGRReportHeader rptHeader = _report.ReportHeaders.Add();
-            rptHeader.Height = Convert.ToDouble(1.38);
+            rptHeader.Height = 1.38;
 
             // 创建报表头中的静态文本框
             IGRStaticBox staticBox = rptHeader.Controls.Add(GRControlType.grctStaticBox).AsStaticBox;
@@ -64,9 +64,9 @@ namespace EvdeZa.Report
             staticBox.Center = GRCenterStyle.grcsHorizontal;
             staticBox.Font.Point = 15;
             staticBox.Font.Bold = true;
-            staticBox.Top = Convert.ToDouble(0.4);
-            staticBox.Width = Convert.ToDouble(5.64);
-            staticBox.Height = Convert.ToDouble(0.58);
+            staticBox.Top = 0.4;
+            staticBox.Width = 5.64;
+            staticBox.Height = 0.58;
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace EvdeZa.Report
         {
             // 插入页底
             _report.InsertPageFooter();
-            _report.PageFooter.Height = Convert.ToDouble(0.58);
+            _report.PageFooter.Height = 0.58;
 
             // 增加页底元素
 
@@ -201,27 +201,27 @@ namespace EvdeZa.Report
             sysVarBox.TextFormat.TextAlign = GRTextAlign.grtaMiddleRight;
             // The footer reads "n / m". The page number spans 12.78 to 14.18, the slash 14.18 to
             // 14.58, and the page count starts at 14.58.
-            sysVarBox.Left = Convert.ToDouble(12.78);
-            sysVarBox.Top = Convert.ToDouble(0);
-            sysVarBox.Width = Convert.ToDouble(1.4);
-            sysVarBox.Height = Convert.ToDouble(0.4);
+            sysVarBox.Left = 12.78;
+            sysVarBox.Top = 0;
+            sysVarBox.Width = 1.4;
+            sysVarBox.Height = 0.4;
 
             // 增加分隔用的静态文本
             IGRStaticBox staticBox = _report.PageFooter.Controls.Add(GRControlType.grctStaticBox).AsStaticBox;
             staticBox.Text = @"/";
             staticBox.TextFormat.TextAlign = GRTextAlign.grtaMiddleCenter;
-            staticBox.Left = Convert.ToDouble(14.18);
-            staticBox.Top = Convert.ToDouble(0);
-            staticBox.Width = Convert.ToDouble(0.4);
-            staticBox.Height = Convert.ToDouble(0.4);
+            staticBox.Left = 14.18;
+            staticBox.Top = 0;
+            staticBox.Width = 0.4;
+            staticBox.Height = 0.4;
 
             // 增加系统变量『总页数』
             sysVarBox = _report.PageFooter.Controls.Add(GRControlType.grctSystemVarBox).AsSystemVarBox;
             sysVarBox.SystemVar = GRSystemVarType.grsvPageCount;
-            sysVarBox.Left = Convert.ToDouble(14.58);
-            sysVarBox.Top = Convert.ToDouble(0);
-            sysVarBox.Width = Convert.ToDouble(1.4);
-            sysVarBox.Height = Convert.ToDouble(0.4);
+            sysVarBox.Left = 14.58;
+            sysVarBox.Top = 0;
+            sysVarBox.Width = 1.4;
+            sysVarBox.Height = 0.4;
         }
     }
 }

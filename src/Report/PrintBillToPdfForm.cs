@@ -90,7 +90,7 @@ namespace EvdeZa.Report
                     });
 
                     var uploadUrl = param.UpLoadUrl;
-                    param.UpLoadParams =(param.UpLoadParams ?? new RouteValueDictionary());
+                    param.UpLoadParams = param.UpLoadParams ?? new RouteValueDictionary();
                     param.UpLoadParams.Add("billId", param.BillId);
                     uploadUrl = uploadUrl + "?" + string.Join("&", param.UpLoadParams.Select(a => string.Format("{0}={1}", Uri.EscapeDataString(a.Key), Uri.EscapeDataString(Convert.ToString(a.Value)))));
                     try

@@ -246,7 +246,7 @@ namespace EvdeZa.Report
 					string content = await response.Content.ReadAsStringAsync();
 					// The designer reloads from the server only on success. On failure the server's
 					// message is shown.
-					if ((bool) ((JToken)JsonConvert.DeserializeObject(content))["success"])
+					if ((bool)JToken.Parse(content)["success"])
 					{
 						UtilHelper.RunOnGui(() => new Notification("报表:" + _designModel.ReportStyleName + "保存成功！."));
 						await LoadReportStyle();

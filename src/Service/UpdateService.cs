@@ -82,7 +82,7 @@ namespace EvdeZa.Service
                         downLoadUrl = new Uri(Settings.Current.BaseUrl.ToUri(), @"GeniusUpdater\" + latestVersion + ".zip");
                     }
 
-                    await (new HttpClient()).Download(downLoadUrl.ToString(), path);
+                    await new HttpClient().Download(downLoadUrl.ToString(), path);
 
                     var unzipFileTo = Path.Combine(Application.StartupPath, "Update");
                     if (Directory.Exists(unzipFileTo))
@@ -91,7 +91,7 @@ namespace EvdeZa.Service
                     }
                     Directory.CreateDirectory(unzipFileTo);
 
-                    Program.MenuViewController.ShowBalloonTip($"下载成功,开始升级...", ToolTipIcon.Info);
+                    Program.MenuViewController.ShowBalloonTip("下载成功,开始升级...", ToolTipIcon.Info);
                     ZipFile.ExtractToDirectory(path, unzipFileTo);
 
                     foreach (var file in Directory.GetFiles(unzipFileTo, "EvdeZaUpdater.exe", SearchOption.AllDirectories))

@@ -24,7 +24,7 @@ namespace EvdeZa.Service.Command
                 });
                 return;
             }
-            Process.Start(new ProcessStartInfo(exe, string.Format("{0}", cmdArgs.UserId))
+            Process.Start(new ProcessStartInfo(exe, cmdArgs.UserId.ToString())
             {
                 WorkingDirectory = Settings.Current.DrpAppPath
             });
