@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using gregn6Lib;
 using EvdeZa.Service;
@@ -17,6 +16,7 @@ namespace EvdeZa.Report
         private readonly string _sessionId;
         private readonly ExportThumbModel _model;
         private readonly GridppReport _report = new GridppReportClass();
+        private readonly ListReportBuilder _builder;
         private IContainer components;
 
         public ExportThumbForm(ExportThumbModel model, string sessionId)
@@ -25,18 +25,14 @@ namespace EvdeZa.Report
             _hostName = HttpClientFactory.Instance.GetBaseUrl(sessionId);
             _sessionId = sessionId;
             _model = model;
+            _builder = new ListReportBuilder(_report, _hostName);
         }
 
         private void ExportThumbForm_Load(object sender, EventArgs e)
         {
             var model = _model;
             _report.Clear();
-            // Inserts the server address before GetRawImage paths that follow :" directly, then
-            // before Thumb paths. A value already prefixed is not matched again.
-            Regex reg = new Regex(@"(?<=.+?:"")(?<ll>)(?=/.+?GetRawImage.+?"")");
-            var resultStr = reg.Replace(model.PrintData, _hostName + "${ll}");
-            Regex reg2 = new Regex(@"(?<=.+?:"")(?<ll>)(?=/.+?Thumb.+?"")");
-            resultStr = reg2.Replace(resultStr, _hostName + "${ll}");
+            var resultStr = ListReportBuilder.PrefixImageLinks(model.PrintData, _hostName);
             // 导出 Excel
             UtilHelper.RunTaskAsync(async () =>
             {
@@ -48,8 +44,8 @@ namespace EvdeZa.Report
                     // The token is appended with "&", so ReportGrfUrl must already carry a query
                     // string.
                     _report.LoadFromURL(UtilHelper.AppendTimestamp(_hostName + model.ReportGrfUrl + "&auth-Key=" + token));
-                    DefineReportHeader(model);
-                    DefinePageFooter();
+                    _builder.DefineReportHeader(model.Title);
+                    _builder.DefinePageFooter();
                     // Must run after the template loads, because DefineDetailGrid reuses the
                     // detail grid and column that the template defines.
                     DefineDetailGrid(model.ReportInfo);
@@ -58,59 +54,6 @@ namespace EvdeZa.Report
                     Close();
                 });
             });
-        }
-
-        private void DefineReportHeader(ExportThumbModel model)
-        {
-            // 创建报表头
-            IGRReportHeader rptHeader = _report.ReportHeaders.Add();
-            rptHeader.Height = 1.38;
-
-            // 创建报表头中的静态文本框
-            IGRStaticBox staticBox = rptHeader.Controls.Add(GRControlType.grctStaticBox).AsStaticBox;
-            staticBox.Text = model.Title;
-            staticBox.Center = GRCenterStyle.grcsHorizontal;
-            staticBox.Font.Point = 15;
-            staticBox.Font.Bold = true;
-            staticBox.Top = 0.4;
-            staticBox.Width = 5.64;
-            staticBox.Height = 0.58;
-        }
-
-        private void DefinePageFooter()
-        {
-            // 插入页底
-            _report.InsertPageFooter();
-            _report.PageFooter.Height = 0.58;
-
-            // 增加页底元素
-
-            // 增加系统变量『当前页号』
-            IGRSystemVarBox sysVarBox;
-            sysVarBox = _report.PageFooter.Controls.Add(GRControlType.grctSystemVarBox).AsSystemVarBox;
-            sysVarBox.SystemVar = GRSystemVarType.grsvPageNumber;
-            sysVarBox.TextFormat.TextAlign = GRTextAlign.grtaMiddleRight;
-            sysVarBox.Left = 12.78;
-            sysVarBox.Top = 0;
-            sysVarBox.Width = 1.4;
-            sysVarBox.Height = 0.4;
-
-            // 增加分隔用的静态文本
-            IGRStaticBox staticBox = _report.PageFooter.Controls.Add(GRControlType.grctStaticBox).AsStaticBox;
-            staticBox.Text = @"/";
-            staticBox.TextFormat.TextAlign = GRTextAlign.grtaMiddleCenter;
-            staticBox.Left = 14.18;
-            staticBox.Top = 0;
-            staticBox.Width = 0.4;
-            staticBox.Height = 0.4;
-
-            // 增加系统变量『总页数』
-            sysVarBox = _report.PageFooter.Controls.Add(GRControlType.grctSystemVarBox).AsSystemVarBox;
-            sysVarBox.SystemVar = GRSystemVarType.grsvPageCount;
-            sysVarBox.Left = 14.58;
-            sysVarBox.Top = 0;
-            sysVarBox.Width = 1.4;
-            sysVarBox.Height = 0.4;
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace EvdeZa.Report
 {
     /// <summary>
     /// Builds a list report from a column tree: title header, page footer and detail grid.
-    /// ExportForm exports it; PrintListForm previews and prints it.
+    /// ExportForm exports it; PrintListForm previews and prints it; ExportThumbForm takes its header and footer.
     /// </summary>
     internal class ListReportBuilder
     {

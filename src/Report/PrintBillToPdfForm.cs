@@ -12,7 +12,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Web.Routing;
 using System.Windows.Forms;
 
@@ -48,8 +47,6 @@ namespace EvdeZa.Report
         }
         private void DownloadFile(PrintBillToPdfCommand model)
         {
-            var reg = new Regex(@"(?<=.+?:\"")(?<ll>)(?=/.+?GetRawImage.+?\"")");
-            var reg2 = new Regex(@"(?<=.+?:\"")(?<ll>)(?=/.+?Thumb.+?\"")");
             var client = HttpClientFactory.Instance.GetHttpClient(_sessionId);
 
             UtilHelper.RunTaskAsync(async () =>
@@ -78,8 +75,7 @@ namespace EvdeZa.Report
                         return;
                     }
                     var resultStr = JsonConvert.SerializeObject(reportSource);
-                    var resultStr1 = reg.Replace(resultStr, _hostName + "${ll}");
-                    resultStr1 = reg2.Replace(resultStr1, _hostName + "${ll}");
+                    var resultStr1 = ListReportBuilder.PrefixImageLinks(resultStr, _hostName);
                     var reportStyleUrl = "/Sys/ReportStyle/Load?reportId=" + param.ReportStyleId.ToString();
                     UtilHelper.InvokeIfRequired(this, () =>
                     {
