@@ -121,12 +121,9 @@ namespace EvdeZa.Service
 
         public void ReleaseHttpClient(IWebSocketSession session)
         {
-            if (TryGetConfig(session.ID, out var value))
+            lock (_lock)
             {
-                lock (_lock)
-                {
-                    _clientConfigs.Remove(session.ID);
-                }
+                _clientConfigs.Remove(session.ID);
             }
         }
     }
